@@ -11,8 +11,6 @@ namespace DataViewer
     /// </summary>
     public class RecentFileCollection : ObservableCollection<String>
     {
-        private const int MaximumFiles = 10;
-
         private static readonly String filename = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DataViewer", "RecentFiles.txt");
 
@@ -29,10 +27,6 @@ namespace DataViewer
         {
             base.Remove(recentFile);
             Insert(0, recentFile);
-
-            while (Count > MaximumFiles)
-                RemoveAt(Count - 1);
-
             Save();
         }
 

@@ -29,13 +29,7 @@ namespace DataViewer
 
         public int Count
         {
-            get
-            {
-                if (count < 0)
-                    count = itemsProvider.FetchCount();
-
-                return count;
-            }
+            get { return count < 0 ? (count = itemsProvider.FetchCount()) : count; }
         }
 
         public object this[int index]

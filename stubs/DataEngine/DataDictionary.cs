@@ -10,7 +10,6 @@ namespace CSPro.Dictionary
 {
     public class DictionaryItem
     {
-        public string Name { get; set; }
         public string Label { get; set; }
         /// <summary>1-based position on the line.</summary>
         public int Start { get; set; }
@@ -25,7 +24,6 @@ namespace CSPro.Dictionary
 
     public class DictionaryRecord
     {
-        public string Name { get; set; }
         public string Label { get; set; }
         public string RecordTypeValue { get; set; } = "";
         public List<DictionaryItem> Items { get; } = new List<DictionaryItem>();
@@ -34,7 +32,6 @@ namespace CSPro.Dictionary
     public class DataDictionary
     {
         public string Name { get; private set; }
-        public string Label { get; private set; }
         public int RecordTypeStart { get; private set; } = 1;
         public int RecordTypeLength { get; private set; }
         public List<DictionaryItem> IdItems { get; } = new List<DictionaryItem>();
@@ -95,20 +92,14 @@ namespace CSPro.Dictionary
                     continue;
                 else if (section == "Dictionary" && key == "Name")
                     Name = value;
-                else if (section == "Dictionary" && key == "Label")
-                    Label = value;
                 else if (section == "Dictionary" && key == "RecordTypeStart")
                     RecordTypeStart = int.Parse(value);
                 else if (section == "Dictionary" && key == "RecordTypeLen")
                     RecordTypeLength = int.Parse(value);
-                else if (section == "Record" && key == "Name")
-                    record.Name = value;
                 else if (section == "Record" && key == "Label")
                     record.Label = value;
                 else if (section == "Record" && key == "RecordTypeValue")
                     record.RecordTypeValue = value.Trim('\'');
-                else if (section == "Item" && key == "Name")
-                    item.Name = value;
                 else if (section == "Item" && key == "Label")
                     item.Label = value;
                 else if (section == "Item" && key == "Start")

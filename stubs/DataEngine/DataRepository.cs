@@ -1,5 +1,4 @@
-// Stand-in for the data library's repository: reads and writes text data files (.dat, with a
-// dictionary) and .csdb files (SQLite, with the dictionary inside), as described in README.md.
+// Stand-in for the data library's repository of text data files and .csdb files (README.md).
 // An open repository keeps the file's cases in memory, so it holds no lock on the file.
 using System;
 using System.Collections.Generic;
@@ -46,9 +45,9 @@ namespace CSPro.Data
     public class DataRepository
     {
         private const string CreateSql =
-            "CREATE TABLE dictionary (text TEXT NOT NULL);" +
-            "CREATE TABLE cases (position INTEGER PRIMARY KEY, key TEXT NOT NULL, label TEXT, deleted INTEGER NOT NULL DEFAULT 0, partial INTEGER NOT NULL DEFAULT 0, lines TEXT NOT NULL);" +
-            "CREATE TABLE sync_history (time INTEGER NOT NULL, device_id TEXT, direction INTEGER NOT NULL);";
+            "CREATE TABLE dictionary (text TEXT);" +
+            "CREATE TABLE cases (position INTEGER PRIMARY KEY, key TEXT, label TEXT, deleted INTEGER DEFAULT 0, partial INTEGER DEFAULT 0, lines TEXT);" +
+            "CREATE TABLE sync_history (time INTEGER, device_id TEXT, direction INTEGER);";
 
         private ConnectionString connectionString;
         private List<Casetainer> casetainers = new List<Casetainer>();
@@ -60,7 +59,6 @@ namespace CSPro.Data
 
         public DataDictionary Dictionary { get; private set; }
 
-        /// <summary>Only a .csdb keeps a sync history.</summary>
         public bool Syncable { get; private set; }
 
         public static bool RequiresDictionary(ConnectionString connectionString)

@@ -1,9 +1,6 @@
-// Stand-in for the data library's sync client. Whatever its type, the server is a folder of
-// NAME.dcf (a dictionary) and NAME.dat (its cases, text layout): reached over HTTP (the web sync
-// server stand-in in stubs/SyncServer), over FTP, or, standing in for the Dropbox service and its
-// sign-in, as the local folder DROPBOX_FOLDER (else Dropbox in the user's home folder).
+// Stand-in for the data library's sync client. The server is a folder of NAME.dcf and NAME.dat,
+// over HTTP, over FTP, or for Dropbox (a plain stand-in) the folder DROPBOX_FOLDER or ~/Dropbox.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -68,7 +65,7 @@ namespace CSPro.Sync
                     ListFiles();
                     return 1;
                 }
-                catch (WebException exception) when (IsLoginRefused(exception))
+                catch (WebException exception) when (StatusCode(exception) == 401 || StatusCode(exception) == 530)
                 {
                 }
                 catch (Exception exception)
@@ -195,11 +192,10 @@ namespace CSPro.Sync
                 message.Report(text);
         }
 
-        private static bool IsLoginRefused(WebException exception)
+        /// <summary>The HTTP or FTP status code of a failed request.</summary>
+        private static int StatusCode(WebException exception)
         {
-            var http = exception.Response as HttpWebResponse;
-            var ftp = exception.Response as FtpWebResponse;
-            return (http != null && http.StatusCode == HttpStatusCode.Unauthorized) || (ftp != null && ftp.StatusCode == FtpStatusCode.NotLoggedIn);
+            return (int?)(exception.Response as HttpWebResponse)?.StatusCode ?? (int?)(exception.Response as FtpWebResponse)?.StatusCode ?? 0;
         }
 
         private WebRequest CreateRequest(string file, string httpMethod, string ftpMethod)
@@ -242,8 +238,7 @@ namespace CSPro.Sync
                     return memory.ToArray();
                 }
             }
-            catch (WebException exception) when ((exception.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.NotFound ||
-                (exception.Response as FtpWebResponse)?.StatusCode == FtpStatusCode.ActionNotTakenFileUnavailable)
+            catch (WebException exception) when (StatusCode(exception) == 404 || StatusCode(exception) == 550)
             {
                 return null;
             }

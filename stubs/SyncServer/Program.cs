@@ -1,7 +1,5 @@
-// Stand-in for the web sync server: serves one folder's files to the sync client over HTTP.
-// Usage: SyncServer PREFIX FOLDER USER PASSWORD, e.g. http://127.0.0.1:8080/ server alice secret
-// Every request needs HTTP Basic auth (401 otherwise). GET / lists the folder's files, one a line;
-// GET /FILE sends the file (404 when absent); PUT /FILE saves it. Plain file names only.
+// Stand-in for the web sync server. Usage: SyncServer PREFIX FOLDER USER PASSWORD. Every request
+// needs Basic auth; GET / lists the folder's files, GET /FILE sends one, PUT /FILE saves one.
 using System.Net;
 using System.Text;
 

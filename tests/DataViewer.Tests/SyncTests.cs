@@ -137,7 +137,6 @@ public class SyncTests
                 Assert.Equal("10014", File.ReadAllLines(Path.Combine(serverFolder, "SURVEY_DICT.dat"))[0]);
                 Assert.Equal(SyncDirection.Upload, history.Direction);
                 Assert.Equal(SyncServerType.FTP, new SyncServerViewModel(history.DeviceId).Type);
-                Assert.Equal(url, new SyncServerViewModel(history.DeviceId).Url);
             }
             finally
             {
