@@ -466,6 +466,7 @@ namespace DataViewer
 
                 catch (Exception exception)
                 {
+                    progressWindow.Hide();
                     System.Windows.MessageBox.Show(exception.Message, "Conversion Error");
                 }
 
@@ -616,11 +617,16 @@ namespace DataViewer
 
             progressWindow.Show();
 
-            var success = await SyncDataAsync(repository, server, alreadyConnected, dictionaryName, direction, connection_string,
-                viewModel.ProgressPercent, viewModel.ProgressMessage, viewModel.CancellationToken);
+            try
+            {
+                return await SyncDataAsync(repository, server, alreadyConnected, dictionaryName, direction, connection_string,
+                    viewModel.ProgressPercent, viewModel.ProgressMessage, viewModel.CancellationToken);
+            }
 
-            progressWindow.Hide();
-            return success;
+            finally
+            {
+                progressWindow.Hide();
+            }
         }
 
         /// <summary>
@@ -715,7 +721,10 @@ namespace DataViewer
                     progressMessage, cancellationToken, on_sync_error);
 
                 if (dictionary == null)
+                {
+                    syncClient.disconnect();
                     return false;
+                }
 
                 repository = new DataRepository();
                 formattedValueCacher = new FormattedValueCacher();
@@ -735,6 +744,7 @@ namespace DataViewer
                         {
                             on_sync_error("The file " + Path.GetFileName(connection_string.Filename) + " uses dictionary " +
                                 d + ", not " + dictionaryName + ". Unable to sync to a file with a different dictionary.");
+                            syncClient.disconnect();
                             return false;
                         }
 
@@ -748,6 +758,7 @@ namespace DataViewer
                 catch (Exception exception)
                 {
                     on_sync_error("Error opening file " + connection_string.Filename + " : " + exception.Message);
+                    syncClient.disconnect();
                     return false;
                 }
 
@@ -755,13 +766,10 @@ namespace DataViewer
                     progressPercent, progressMessage, cancellationToken, on_sync_error);
 
                 // Disconnect runs once the sync attempt is made, whatever syncData returned.
-                // Earlier returns skip it.
                 syncClient.disconnect();
 
-                // The file is left open read-only, matching how the viewer opens files for
-                // browsing.
+                // The file is closed here; the caller reopens it for browsing.
                 repository.Close();
-                repository.OpenForReading(null, connection_string);
 
                 return success2 != 0;
             });
