@@ -152,7 +152,7 @@ namespace DataViewer
             // sync and open the file
             bool synced = await Sync(null, new SyncServerViewModel(pff.SyncServerType, pff.SyncUrl), false, dictionary_name, pff.SyncDirection, external_data_connection_string);
 
-            if (synced == true)
+            if (synced)
             {
                 // This must be set before Close so that Window_Closed runs the .pff's on-exit
                 // step.
@@ -282,11 +282,11 @@ namespace DataViewer
             {
                 // A new provider and collection are built on every change. Swapping the bound
                 // source raises TargetUpdated, which scrolls the list back to the top.
-                var collection = new CaseKeyProvider(repository, searchText,
+                var caseKeyProvider = new CaseKeyProvider(repository, searchText,
                     ViewSortOrder ? CasetainerIterationMethod.SortOrder : CasetainerIterationMethod.Position,
                     CasetainerIterationOrder.Ascending, ViewCaseStatus);
 
-                this.CaseList = new VirtualizingCollection<CaseKeyViewModel>(collection);
+                this.CaseList = new VirtualizingCollection<CaseKeyViewModel>(caseKeyProvider);
                 NotifyPropertyChanged("CaseList");
             }
         }
@@ -736,14 +736,14 @@ namespace DataViewer
                     if (File.Exists(connection_string.Filename))
                     {
                         repository.OpenForReading(null, connection_string);
-                        string d = repository.Dictionary.Name;
+                        string fileDictionaryName = repository.Dictionary.Name;
                         repository.Close();
 
                         // A file built on another dictionary is refused rather than synced.
-                        if (d != dictionaryName)
+                        if (fileDictionaryName != dictionaryName)
                         {
                             on_sync_error("The file " + Path.GetFileName(connection_string.Filename) + " uses dictionary " +
-                                d + ", not " + dictionaryName + ". Unable to sync to a file with a different dictionary.");
+                                fileDictionaryName + ", not " + dictionaryName + ". Unable to sync to a file with a different dictionary.");
                             syncClient.disconnect();
                             return false;
                         }
@@ -762,7 +762,7 @@ namespace DataViewer
                     return false;
                 }
 
-                int success2 = syncClient.syncData(direction, repository, "",
+                int syncSuccess = syncClient.syncData(direction, repository, "",
                     progressPercent, progressMessage, cancellationToken, on_sync_error);
 
                 // Disconnect runs once the sync attempt is made, whatever syncData returned.
@@ -771,7 +771,7 @@ namespace DataViewer
                 // The file is closed here; the caller reopens it for browsing.
                 repository.Close();
 
-                return success2 != 0;
+                return syncSuccess != 0;
             });
         }
 
