@@ -498,10 +498,7 @@ namespace DataViewer
                     throw new Exception("The tool could not be located here: " + toolExeFilename);
 
                 var processInfo = new ProcessStartInfo(toolExeFilename, "\"" + filenameToOpenInTools + "\"");
-                
-                Process run_pro_process = new Process();
-                run_pro_process.StartInfo = processInfo;
-                run_pro_process.Start();
+                Process.Start(processInfo);
             }
             catch (Exception exception)
             {
